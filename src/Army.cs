@@ -68,13 +68,14 @@ namespace Dow4Observer
                 // shows models but no hit points.
                 if (combat == null) return;
                 bool any = false;
-                foreach (var id in ids) if (combat.HasDamageModel(id, out _)) { any = true; break; }
+                DamageModelActorId dmid = default;
+                foreach (var id in ids) if (combat.HasDamageModel(id, ref dmid)) { any = true; break; }
                 // If no member has a damage model, the unit entity is tried as well. For example,
                 // members {12, 13} without health and entity 10 give ids {12, 13, 10}.
                 if (!any && !ids.Contains(entityId)) ids.Add(entityId);
                 foreach (var id in ids)
                 {
-                    if (!combat.HasDamageModel(id, out var dmid)) continue;
+                    if (!combat.HasDamageModel(id, ref dmid)) continue;
                     var model = combat.GetDamageModelActor(dmid);
                     if (model == null) continue;
                     // Current health below zero counts as 0, while maximum health is added

@@ -603,6 +603,32 @@ namespace Dow4Observer
         static float nextScan;
 
         /// <summary>
+        /// Null until the command service is captured. While no provider is known, the service's
+        /// providers are searched at most once a second for the game's own; the cached game is
+        /// reused while the provider's game keeps the same pointer.
+        /// </summary>
+        internal static ServiceGame Game()
+        {
+            var svc = Plugin.Commands;
+            if (svc == null) return null;
+            if (provider == null)
+            {
+                if (UnityEngine.Time.realtimeSinceStartup < nextScan) return null;
+                nextScan = UnityEngine.Time.realtimeSinceStartup + 1f;
+                foreach (var p in svc._commandProviders)
+                {
+                    provider = p?.TryCast<ApplicationDebugCommandProvider>();
+                    if (provider != null) break;
+                }
+                if (provider == null) return null;
+            }
+            var g = provider._serviceGame;
+            if (g == null) return null;
+            if (cachedGame == null || g.Pointer != cachedGamePtr) { cachedGame = g; cachedGamePtr = g.Pointer; }
+            return cachedGame;
+        }
+
+        /// <summary>
         /// Returns null until the battle view's system actors are ready, so callers never read a
         /// half-built participant system.
         /// </summary>
