@@ -72,6 +72,7 @@ public static class Host
                 case "end": StandInGame.EndBattle(); EngineLoop.Frame(); break;
                 case "write": { var p = arg.IndexOf(' '); var f = Path.Combine(Folder, p < 0 ? arg : arg[..p]); Directory.CreateDirectory(Path.GetDirectoryName(f)); File.WriteAllText(f, p < 0 ? "" : arg[(p + 1)..].Replace("\\n", "\n")); break; }
                 case "screen": output.Write(Screen()); break;
+                case "show": { var f = Path.Combine(Folder, arg); output.Write($"--- {arg} ---\n" + (File.Exists(f) ? File.ReadAllText(f) : "(none)\n")); break; }
                 default: throw new InvalidDataException("unknown script command: " + line);
             }
         }

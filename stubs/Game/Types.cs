@@ -170,20 +170,26 @@ namespace KingArt.BattleLib.Util
     {
         public static Newtonsoft.Json.JsonSerializerSettings SerializerSettings { get; } = new();
         static readonly Dictionary<string, ScenarioConfig> single = new(StringComparer.OrdinalIgnoreCase), multi = new(StringComparer.OrdinalIgnoreCase);
+        static readonly Dictionary<string, string> files = new(StringComparer.OrdinalIgnoreCase);
 
+        /// <summary>Cached: the config read at the game's start, the same object each time; otherwise one read afresh from its file.</summary>
         public static ScenarioConfig LoadScenarioConfig(string name, bool isMultiplayer, bool cached)
-            => (isMultiplayer ? multi : single).TryGetValue(name ?? "", out var c) ? c : null;
+            => !cached ? (files.TryGetValue(name ?? "", out var f) ? Read(f) : null)
+                : (isMultiplayer ? multi : single).TryGetValue(name ?? "", out var c) ? c : null;
+
+        static ScenarioConfig Read(string file) => (ScenarioConfig)Newtonsoft.Json.JsonConvert.DeserializeObject(File.ReadAllText(file), Il2CppType.Of<ScenarioConfig>(), SerializerSettings);
 
         /// <summary>Each file is read once per table, so the two tables hold separate objects.</summary>
         internal static void Load(string folder)
         {
-            single.Clear(); multi.Clear();
+            single.Clear(); multi.Clear(); files.Clear();
             if (!Directory.Exists(folder)) return;
             foreach (var f in Directory.GetFiles(folder, "*.json"))
                 foreach (var table in new[] { single, multi })
                 {
-                    var c = (ScenarioConfig)Newtonsoft.Json.JsonConvert.DeserializeObject(File.ReadAllText(f), Il2CppType.Of<ScenarioConfig>(), SerializerSettings);
+                    var c = Read(f);
                     table[c.Identifier ?? Path.GetFileNameWithoutExtension(f)] = c;
+                    files[c.Identifier ?? Path.GetFileNameWithoutExtension(f)] = f;
                 }
         }
     }
