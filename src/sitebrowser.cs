@@ -31,7 +31,8 @@ internal sealed class SiteReplay
 
 internal static class SiteBrowser
 {
-    internal const string Base = "https://replays.example/dow4/replays";
+    /// <summary>Read once; DOW4OBSERVER_SITE points the plugin at another site, such as a stand-in on this machine.</summary>
+    internal static readonly string Base = Environment.GetEnvironmentVariable("DOW4OBSERVER_SITE") ?? "https://replays.example/dow4/replays";
     internal const int Per = 12;
     private static HttpClient http;
 
