@@ -31,6 +31,8 @@ public static class Host
         Copy(Path.Combine(from, "game"), GameDir);
         Environment.SetEnvironmentVariable("HOME", Path.Combine(Folder, "home"));
         Directory.CreateDirectory(Path.Combine(Folder, "home", "Documents"));
+        // The game runs in its own folder, so relative paths in its commands land there.
+        Directory.SetCurrentDirectory(Folder);
 
         new Dow4Observer.Plugin().Load();
         StandInGame.Folder = GameDir;
@@ -72,6 +74,7 @@ public static class Host
                 case "end": StandInGame.EndBattle(); EngineLoop.Frame(); break;
                 case "write": { var p = arg.IndexOf(' '); var f = Path.Combine(Folder, p < 0 ? arg : arg[..p]); Directory.CreateDirectory(Path.GetDirectoryName(f)); File.WriteAllText(f, p < 0 ? "" : arg[(p + 1)..].Replace("\\n", "\n")); break; }
                 case "screen": output.Write(Screen()); break;
+                case "show": { var f = Path.Combine(Folder, arg); output.Write(File.Exists(f) ? File.ReadAllText(f) : "(no " + arg + ")\n"); break; }
                 default: throw new InvalidDataException("unknown script command: " + line);
             }
         }

@@ -1,5 +1,7 @@
+using System.Diagnostics;
 using HarmonyLib;
 using Il2CppInterop.Runtime;
+using KingArt.Application;
 using UnityEngine;
 using Xunit;
 
@@ -25,5 +27,77 @@ public class StartTests
         var browsers = Resources.FindObjectsOfTypeAll(Il2CppType.Of<Browser>());
         Assert.Equal(1, browsers.Length);
         Assert.True(((Browser)browsers[0]).gameObject.activeInHierarchy);
+    }
+
+    [Fact]
+    public void NextStartRotatesNotesAndNoticesTheOtherReplayPlugin()
+    {
+        Assert.Contains("Dow4Observer 0.5.0 loaded, replays in " + NextStart.File("home/Documents/DawnOfWar4/Replays"), NextStart.Output);
+        Assert.Contains("Dow4Replays.dll is also installed", NextStart.Output);
+        Assert.Contains("Dow4Replays is also installed and stays off", NextStart.Screens[3]);
+        Assert.True(new FileInfo(NextStart.File("BepInEx/observer/notes.old.txt")).Length > 1048576);
+        var notes = new FileInfo(NextStart.File("BepInEx/observer/notes.txt"));
+        Assert.True(notes.Length < 100000);
+        Assert.Contains("Dow4Observer 0.5.0 started", File.ReadAllText(notes.FullName));
+    }
+
+    [Fact]
+    public void RegisteringCommandsCapturesTheServiceAndListsThem()
+    {
+        var file = h.PluginFile("debug_commands.txt");
+        File.Delete(file);
+        Plugin.Commands = null;
+        StandInGame.Commands.RegisterDebugCommands();
+        Plugin.Commands ??= StandInGame.Commands;
+        Assert.Same(StandInGame.Commands, Plugin.Commands);
+        var lines = File.ReadAllLines(file);
+        Assert.Contains("SaveLocalServerReplay | Writes the replay of the running or last local server match | string path", lines);
+        Assert.Contains("LoadServerReplay | Watches the stream of a server replay file | string path | string streamKey", lines);
+    }
+
+    [Fact]
+    public void NoteFoldsRepeatsWithinTenSeconds()
+    {
+        var tag = Guid.NewGuid().ToString("N")[..8];
+        for (int i = 0; i < 3; i++) Plugin.Note("fold " + tag);
+        Plugin.Note("after " + tag);
+        var lines = new List<string>();
+        for (int i = 0; i < 50 && !lines.Any(l => l.EndsWith("after " + tag)); i++) { Thread.Sleep(100); lines = File.ReadAllLines(h.PluginFile("notes.txt")).ToList(); }
+        var at = lines.FindIndex(l => l.EndsWith("fold " + tag));
+        Assert.Equal(new[] { "fold " + tag, "(previous line repeated 2 more times)", "after " + tag }, lines.Skip(at).Take(3).Select(l => l[15..]));
+    }
+}
+
+/// <summary>
+/// The next start, in a fresh process as the game starts again: the example program run on a folder
+/// prepared first (a notes.txt past 1 MB, the other replay plugin's dll, panels.txt, autorun.txt),
+/// playing a battle and opening the list. Run once, on first use.
+/// </summary>
+static class NextStart
+{
+    static readonly string Folder = Path.Combine(Path.GetTempPath(), "dow4observer-next-" + Guid.NewGuid().ToString("N")[..8]);
+    static readonly Lazy<string> output = new(Run);
+    internal static string Output => output.Value;
+    /// <summary>What each "screen" printed, from 1; 0 is what came before.</summary>
+    internal static string[] Screens => Output.Split("--- screen ---");
+    internal static string File(string rel) => Path.Combine(Folder, rel);
+
+    static string Run()
+    {
+        Directory.CreateDirectory(File("BepInEx/observer"));
+        Directory.CreateDirectory(File("BepInEx/plugins/Dow4Replays"));
+        System.IO.File.WriteAllBytes(File("BepInEx/plugins/Dow4Replays/Dow4Replays.dll"), new byte[16]);
+        System.IO.File.WriteAllText(File("BepInEx/observer/notes.txt"), new string('n', 1048577));
+        System.IO.File.WriteAllText(File("BepInEx/observer/panels.txt"), "feed=False\nfolded=Dow4Observer 0.5.0 · replays\n");
+        System.IO.File.WriteAllText(File("BepInEx/observer/autorun.txt"), "solo\n\nSaveLocalServerReplay home/Documents/DawnOfWar4/Replays/autorun.replay\nSetTimeScale 2\n");
+        System.IO.File.WriteAllLines(File("script.txt"), new[] { "battle battles/ancient_ruins.json", "wait 5", "show BepInEx/observer/autorun.txt",
+            "write BepInEx/observer/autorun.txt SetTimeScale 3", "wait 1", "screen", "key F10", "screen", "click \"Dow4Observer 0.5.0\"", "screen", "sleep 0.5" });
+        var psi = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "Example.dll"), Folder, File("script.txt") }) psi.ArgumentList.Add(a);
+        using var p = Process.Start(psi);
+        var err = p.StandardError.ReadToEndAsync();
+        var o = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        return o + err.Result;
     }
 }
