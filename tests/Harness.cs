@@ -29,6 +29,18 @@ public sealed class Harness
         return w.ToString();
     }
 
+    /// <summary>
+    /// The state a test may expect to find whatever ran before it: no battle or watched replay,
+    /// the F10 window closed on the My replays tab.
+    /// </summary>
+    public void Reset()
+    {
+        Run("end", "wait 1");
+        bool Drawn(string text) => UnityEngine.EngineLoop.LastRepaint.Any(d => d.Text.StartsWith(text));
+        if (Drawn("Downloads go to your Replays folder")) Run("click \"My replays\"");
+        if (Drawn("Dow4Observer 0.5.0 · replays") || Drawn("Replay controls")) Run("key F10");
+    }
+
     public string PluginFile(string name) => Path.Combine(Host.PluginDir, name);
     public string ReplayDir => Plugin.ReplayDir;
 }

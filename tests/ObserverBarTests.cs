@@ -27,6 +27,7 @@ public class ObserverBarTests
     /// </summary>
     void Watch()
     {
+        h.Reset();
         h.Run("battle battles/ancient_ruins.json", "wait 34", "key F10", "click \"Save match\"", "end", "sleep 1", "wait 1");
         var watch = EngineLoop.LastRepaint.First(d => d.Kind == "button" && d.Text == "Watch").Rect;
         h.Run($"click {watch.x + 5} {watch.y + 5}", "wait 27");

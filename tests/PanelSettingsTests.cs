@@ -16,6 +16,7 @@ public class PanelSettingsTests
     {
         string Saved() { h.Run("wait 1.1"); return File.ReadAllText(h.PluginFile("panels.txt")); }
         bool[] Flags() => new[] { Hud.Visible, Observe.FeedOn, Observe.StatsOn, Research.Enabled, Inspect.Enabled, NativeHud.Hide };
+        h.Reset();
         var before = Flags();
         var keys = new[] { "key F9", "key F3", "key F4", "key F5", "key F6", "key F7" };
         h.Run(keys);

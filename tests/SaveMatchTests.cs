@@ -34,6 +34,7 @@ public class SaveMatchRefusalTests
     [Fact]
     public void SaveMatchWithoutTheCommandServiceIsSkipped()
     {
+        h.Reset();
         var before = Directory.GetFiles(h.ReplayDir, "*_manual.replay");
         var service = Plugin.Commands;
         Plugin.Commands = null;

@@ -48,6 +48,7 @@ public class SharedOnlineTests
         Func<bool> fetched = () => !SiteBrowser.Busy, downloaded = () => !SiteBrowser.Status.StartsWith("downloading");
         var site = ReplaySite.Start(Path.Combine(AppContext.BaseDirectory, "site"), port);
         string path = null;
+        h.Reset();
         try
         {
             SiteBrowser.Items = new();

@@ -34,7 +34,7 @@ public class SpectatorTests
     {
         var report = h.PluginFile("spectest.txt");
         var flag = h.PluginFile("spectator_maps_off");
-        h.Run("end", "wait 1");
+        h.Reset();
         try
         {
             h.Run("lobby battles/spectator_lobby.json", "wait 6");
