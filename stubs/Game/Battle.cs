@@ -231,9 +231,12 @@ public class Battle : Il2CppSystem.Object
         if (Running && Replay && next >= Events.Count && View.CurrentTick >= (File.SavedAt ?? 0)) End();
     }
 
+    /// <summary>Each event due by now applies at its own tick, as the game steps its ticks one by one.</summary>
     void Due()
     {
-        while (Running && next < Events.Count && Events[next].T <= View.CurrentTick) Apply(Events[next++]);
+        int now = View.CurrentTick;
+        while (Running && next < Events.Count && Events[next].T <= now) { View.CurrentTick = Events[next].T; Apply(Events[next++]); }
+        View.CurrentTick = now;
     }
 
     void Apply(EventRec e)
