@@ -44,7 +44,7 @@ public class ObserverBarTests
         {
             var shown = Texts();
             foreach (var t in Bar) Assert.Contains(t, shown);
-            Assert.Contains(shown, t => System.Text.RegularExpressions.Regex.IsMatch(t, @"^Waaagh \d+s$"));   // on cooldown
+            Assert.Contains(shown, t => System.Text.RegularExpressions.Regex.IsMatch(t, @"^Waaagh! \d+s$"));   // on cooldown
             // Each panel's texts follow its own player: the Orks' army and stratagem before Cato.
             Assert.True(shown.IndexOf("Gorbag  (POV)") < shown.FindIndex(t => t.StartsWith("Waaagh")));
             Assert.True(shown.FindIndex(t => t.StartsWith("Waaagh")) < shown.IndexOf("Cato"));

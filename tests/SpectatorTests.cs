@@ -52,7 +52,7 @@ public class SpectatorTests
             Assert.DoesNotContain("Watcher", screen);
             Assert.Contains("fog off", screen);
             var lines = File.ReadAllLines(report);
-            Assert.Contains("local=3 spectatorUI=True | slot1 Gorbag team=1 Ork structures=3 units=2 | slot2 Cato team=2 SpaceMarine structures=2 units=2 | slot3 Watcher team=3", lines[0]);
+            Assert.Contains("local=3 spectatorUI=True | slot1 Gorbag team=1 Ork structures=3 units=2 | slot2 Cato team=2 SpaceMarine structures=3 units=2 | slot3 Watcher team=3", lines[0]);
 
             h.Run("end", "wait 1");
             Assert.EndsWith("BATTLE ENDED", File.ReadAllLines(report).Last());
