@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using HarmonyLib;
 using Il2CppInterop.Runtime;
 using KingArt.Application;
@@ -75,29 +74,18 @@ public class StartTests
 /// </summary>
 static class NextStart
 {
-    static readonly string Folder = Path.Combine(Path.GetTempPath(), "dow4observer-next-" + Guid.NewGuid().ToString("N")[..8]);
-    static readonly Lazy<string> output = new(Run);
-    internal static string Output => output.Value;
+    static readonly Lazy<Fresh> run = new(() => new Fresh(f =>
+    {
+        string At(string rel) { var p = Path.Combine(f.Folder, rel); Directory.CreateDirectory(Path.GetDirectoryName(p)); return p; }
+        System.IO.File.WriteAllBytes(At("BepInEx/plugins/Dow4Replays/Dow4Replays.dll"), new byte[16]);
+        System.IO.File.WriteAllText(At("BepInEx/observer/notes.txt"), new string('n', 1048577));
+        System.IO.File.WriteAllText(At("BepInEx/observer/panels.txt"), "feed=False\nfolded=Dow4Observer 0.5.0 · replays\n");
+        System.IO.File.WriteAllText(At("BepInEx/observer/autorun.txt"), "solo\n\nSaveLocalServerReplay home/Documents/DawnOfWar4/Replays/autorun.replay\nSetTimeScale 2\n");
+        return new[] { "battle battles/ancient_ruins.json", "wait 5", "show BepInEx/observer/autorun.txt",
+            "write BepInEx/observer/autorun.txt SetTimeScale 3", "wait 1", "screen", "key F10", "screen", "click \"Dow4Observer 0.5.0\"", "screen", "sleep 0.5" };
+    }));
+    internal static string Output => run.Value.Output;
     /// <summary>What each "screen" printed, from 1; 0 is what came before.</summary>
     internal static string[] Screens => Output.Split("--- screen ---");
-    internal static string File(string rel) => Path.Combine(Folder, rel);
-
-    static string Run()
-    {
-        Directory.CreateDirectory(File("BepInEx/observer"));
-        Directory.CreateDirectory(File("BepInEx/plugins/Dow4Replays"));
-        System.IO.File.WriteAllBytes(File("BepInEx/plugins/Dow4Replays/Dow4Replays.dll"), new byte[16]);
-        System.IO.File.WriteAllText(File("BepInEx/observer/notes.txt"), new string('n', 1048577));
-        System.IO.File.WriteAllText(File("BepInEx/observer/panels.txt"), "feed=False\nfolded=Dow4Observer 0.5.0 · replays\n");
-        System.IO.File.WriteAllText(File("BepInEx/observer/autorun.txt"), "solo\n\nSaveLocalServerReplay home/Documents/DawnOfWar4/Replays/autorun.replay\nSetTimeScale 2\n");
-        System.IO.File.WriteAllLines(File("script.txt"), new[] { "battle battles/ancient_ruins.json", "wait 5", "show BepInEx/observer/autorun.txt",
-            "write BepInEx/observer/autorun.txt SetTimeScale 3", "wait 1", "screen", "key F10", "screen", "click \"Dow4Observer 0.5.0\"", "screen", "sleep 0.5" });
-        var psi = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "Example.dll"), Folder, File("script.txt") }) psi.ArgumentList.Add(a);
-        using var p = Process.Start(psi);
-        var err = p.StandardError.ReadToEndAsync();
-        var o = p.StandardOutput.ReadToEnd();
-        p.WaitForExit();
-        return o + err.Result;
-    }
+    internal static string File(string rel) => Path.Combine(run.Value.Folder, rel);
 }
