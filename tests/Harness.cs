@@ -43,6 +43,32 @@ public sealed class Harness
         if (Drawn("Dow4Observer 0.5.0 · replays") || Drawn("Replay controls")) Run("key F10");
     }
 
+    /// <summary>
+    /// notes.txt from the offset on, once it holds the expected text or after 5 s: notes are
+    /// written in the background.
+    /// </summary>
+    public string Notes(string expected = "", int from = 0)
+    {
+        string text = "";
+        for (var until = DateTime.UtcNow.AddSeconds(5); ; Thread.Sleep(50))
+        {
+            try { using var r = new StreamReader(new FileStream(PluginFile("notes.txt"), FileMode.OpenOrCreate, FileAccess.Read, FileShare.ReadWrite)); text = r.ReadToEnd(); }
+            catch (IOException) { }
+            text = text.Length > from ? text[from..] : "";
+            if (text.Contains(expected) || DateTime.UtcNow > until) return text;
+        }
+    }
+
+    /// <summary>Clicks Watch on the first row of the F10 list, opening the list first if it is not shown.</summary>
+    public void ClickWatch()
+    {
+        bool Listed() => UnityEngine.EngineLoop.LastRepaint.Any(d => d.Kind == "button" && d.Text == "Watch");
+        if (!Listed()) Run("key F10");
+        if (!Listed()) Run("key F10");
+        var b = UnityEngine.EngineLoop.LastRepaint.First(d => d.Kind == "button" && d.Text == "Watch").Rect;
+        Run($"click {b.x + 5} {b.y + 5}");
+    }
+
     public string PluginFile(string name) => Path.Combine(Host.PluginDir, name);
     public string ReplayDir => Plugin.ReplayDir;
 }

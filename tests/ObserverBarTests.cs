@@ -29,8 +29,8 @@ public class ObserverBarTests
     {
         h.Reset();
         h.Run("battle battles/ancient_ruins.json", "wait 34", "key F10", "click \"Save match\"", "end", "sleep 1", "wait 1");
-        var watch = EngineLoop.LastRepaint.First(d => d.Kind == "button" && d.Text == "Watch").Rect;
-        h.Run($"click {watch.x + 5} {watch.y + 5}", "wait 27");
+        h.ClickWatch();
+        h.Run("wait 27");
         Assert.True(AutoSave.Watching);
     }
 
@@ -85,10 +85,8 @@ public class ObserverBarTests
             var drawn = EngineLoop.LastRepaint.Select(d => d.Text).ToList();
             foreach (var t in new[] { "Gorbag", "Orks   (POV)", "Boyz x2   Deff Dread", "Cato", "Space Marines", "Predator   Tactical Squad" })
                 Assert.Contains(t, drawn);
-            var notes = h.PluginFile("notes.txt");
-            for (int i = 0; i < 50 && !File.ReadAllText(notes).Contains("observer bar failed, drawing the fallback: The object of type 'TextMeshProUGUI' has been destroyed"); i++)
-                Thread.Sleep(100);
-            Assert.Contains("observer bar failed, drawing the fallback: The object of type 'TextMeshProUGUI' has been destroyed", File.ReadAllText(notes));
+            const string failed = "observer bar failed, drawing the fallback: The object of type 'TextMeshProUGUI' has been destroyed";
+            Assert.Contains(failed, h.Notes(failed));
 
             // F9 hides the fallback as well.
             h.Run("key F9");

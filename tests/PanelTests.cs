@@ -43,9 +43,8 @@ public class PanelTests : IDisposable
             "players":[{"slot":1,"team":1,"faction":"Ork","name":"Gorbag"},{"slot":2,"team":2,"faction":"SpaceMarine","name":"Cato"}],
             """ + $"\"entities\":[{entities}],\"events\":[{events}]}}}}");
         File.SetLastWriteTime(file, DateTime.Now.AddHours(1));    // first row of the list
-        h.Run("key F10");
-        var watch = EngineLoop.LastRepaint.First(d => d.Kind == "button" && d.Text == "Watch").Rect;
-        h.Run(Click(watch), "wait 0.5");
+        h.ClickWatch();
+        h.Run("wait 0.5");
         Assert.True(AutoSave.Watching && StandInGame.Service.IsBattleRunning);
     }
 

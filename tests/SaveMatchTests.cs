@@ -41,8 +41,6 @@ public class SaveMatchRefusalTests
         try { h.Run("key F10", "click \"Save match\"", "key F10"); }
         finally { Plugin.Commands = service; }
         Assert.Equal(before, Directory.GetFiles(h.ReplayDir, "*_manual.replay"));
-        var notes = h.PluginFile("notes.txt");
-        for (int i = 0; i < 50 && !File.ReadAllText(notes).Contains("save skipped, command service not ready"); i++) Thread.Sleep(100);
-        Assert.Contains("save skipped, command service not ready", File.ReadAllText(notes));
+        Assert.Contains("save skipped, command service not ready", h.Notes("save skipped, command service not ready"));
     }
 }

@@ -19,16 +19,6 @@ public class SpectatorTests
     static int Slots(ScenarioConfig c) => c.BattleSlotsConfig.BattleSlotConfigs.Count;
     static ScenarioConfig Cached => BattleSerializationUtil.LoadScenarioConfig(Map, true, true);
 
-    string Notes(string expected)
-    {
-        var path = h.PluginFile("notes.txt");
-        for (var until = DateTime.UtcNow.AddSeconds(3); ; Thread.Sleep(20))
-        {
-            var text = File.Exists(path) ? File.ReadAllText(path) : "";
-            if (text.Contains(expected) || DateTime.UtcNow > until) return text;
-        }
-    }
-
     [Fact]
     public void LobbyWithSpectatorFixesTeamsSwapsMapReportsAndTurnsObserverOn()
     {
@@ -42,8 +32,8 @@ public class SpectatorTests
             Assert.Contains(g.ScenarioConfig.BattleSlotsConfig.BattleSlotConfigs, s => (int)s.BattleSlotId == 3 && s.DisplayName == "SpectatorBattleSlot");
             var ops = g.BattleView.BattleParticipantSystemActor._battleParticipantSystem.Operators.Values;
             Assert.Equal(new[] { "1:1", "2:2", "3:3" }, ops.Select(o => $"{(int)o.AssignedSlot.Id}:{o.AssignedSlot.TeamId}").OrderBy(x => x));
-            Assert.Contains("lobby teams: slot1 player team 1->1 slot2 AI team 1->2 slot3 player team 1->3", Notes("lobby teams:"));
-            Assert.Contains("spectator map swapped in at StartMultiplayer: " + Map, Notes("swapped in at StartMultiplayer"));
+            Assert.Contains("lobby teams: slot1 player team 1->1 slot2 AI team 1->2 slot3 player team 1->3", h.Notes("lobby teams:"));
+            Assert.Contains("spectator map swapped in at StartMultiplayer: " + Map, h.Notes("swapped in at StartMultiplayer"));
             Assert.True(Spectator.Local);
             Assert.True(Observer.On);
             Assert.Equal(new[] { 1, 2 }, ReplayControl.Players(g).Select(o => (int)o.AssignedSlot.Id));
@@ -120,12 +110,12 @@ public class SpectatorTests
         Assert.Equal(3, Slots(fresh));
         Spectator.PatchStarting(fresh, "second");
         Assert.Same(slots, fresh.BattleSlotsConfig);
-        Assert.Contains("spectator map already in place at second: " + Map, Notes("already in place at second"));
+        Assert.Contains("spectator map already in place at second: " + Map, h.Notes("already in place at second"));
 
         // A spectator map of a name with no stored original stays as it is.
         var unknown = new ScenarioConfig { Identifier = "mp_Unknown_2p", _BattleSlotsConfig_k__BackingField = slots };
         Spectator.RestoreOriginal(unknown, "test");
         Assert.Same(slots, unknown.BattleSlotsConfig);
-        Assert.Contains("no original map stored for mp_Unknown_2p at test", Notes("no original map stored for mp_Unknown_2p"));
+        Assert.Contains("no original map stored for mp_Unknown_2p at test", h.Notes("no original map stored for mp_Unknown_2p"));
     }
 }

@@ -9,25 +9,15 @@ namespace Dow4Observer.Tests;
 public class WatchTests
 {
     readonly Harness h;
-    readonly long mark;
+    readonly int mark;
     static string fixture;
-    public WatchTests(Harness h) { this.h = h; mark = Notes().Length; }
+    public WatchTests(Harness h) { this.h = h; mark = h.Notes().Length; }
 
     const string Head = "{\"Version\":\"1.2.0.48813+standin\",\"Scenario\":\"SC\",\"Seed\":7}";
     string Screen => Example.Host.Screen();
 
-    string Notes()
-    {
-        try { using var r = new StreamReader(new FileStream(h.PluginFile("notes.txt"), FileMode.OpenOrCreate, FileAccess.Read, FileShare.ReadWrite)); return r.ReadToEnd(); }
-        catch (IOException) { return ""; }
-    }
-
-    /// <summary>Whether the plugin noted the line since the test began (notes are written in the background).</summary>
-    bool Noted(string text)
-    {
-        for (int i = 0; i < 100; i++) { var n = Notes(); if (n.Length > mark && n[(int)mark..].Contains(text)) return true; Thread.Sleep(50); }
-        return false;
-    }
+    /// <summary>Whether the plugin noted the line since the test began.</summary>
+    bool Noted(string text) => h.Notes(text, mark).Contains(text);
 
     /// <summary>A copy of a replay the game wrote of a live battle 36 s in (past its first kills, no kill log in it).</summary>
     string Replay(string name)
@@ -48,16 +38,12 @@ public class WatchTests
 
     string Write(string name, string text) { var f = Path.Combine(h.ReplayDir, name + ".replay"); File.WriteAllText(f, text); return f; }
 
-    bool ListOpen => EngineLoop.LastRepaint.Any(d => d.Kind == "button" && d.Text == "Watch");
-
-    /// <summary>Past any earlier watch's 15 s cooldown, opens the F10 list and clicks Watch on the file, made the newest.</summary>
+    /// <summary>Past any earlier watch's 15 s cooldown, clicks Watch on the file, made the newest.</summary>
     void ClickWatch(string file)
     {
         File.SetLastWriteTime(file, DateTime.Now.AddMinutes(5));
-        h.Run("wait 15.1", "key F10");
-        if (!ListOpen) h.Run("key F10");
-        var b = EngineLoop.LastRepaint.First(d => d.Kind == "button" && d.Text == "Watch");
-        h.Run($"click {b.Rect.x + 5} {b.Rect.y + 5}");
+        h.Run("wait 15.1");
+        h.ClickWatch();
     }
 
     /// <summary>Ends what runs, and a watch left waiting, and closes the F10 window; the files go.</summary>
@@ -78,7 +64,7 @@ public class WatchTests
         try
         {
             ClickWatch(f);
-            Assert.False(ListOpen);
+            Assert.DoesNotContain(EngineLoop.LastRepaint, d => d.Text == "Watch");
             for (int i = 0; i < 3; i++) EngineLoop.Frame();
             Assert.Contains("no battle running", Screen);
             EngineLoop.Frame();
@@ -111,9 +97,7 @@ public class WatchTests
             // A file that names no stream is loaded with the key "local"; the stand-in finds no battle in it.
             Assert.True(Noted($"run LoadServerReplay {f} local"));
             Assert.False(StandInGame.Service.IsBattleRunning);
-            h.Run("key F10");
-            var b = EngineLoop.LastRepaint.First(d => d.Kind == "button" && d.Text == "Watch");
-            h.Run($"click {b.Rect.x + 5} {b.Rect.y + 5}");
+            h.ClickWatch();
             Assert.Contains("already loading a replay, wait", Screen);
             h.Run("key F10", "wait 151");
             Assert.False(AutoSave.Watching);
@@ -162,12 +146,12 @@ public class WatchTests
             Assert.True(Noted("kill log added to watch-kills.replay: 6 kills up to tick 560"));
             var once = File.ReadAllText(f);
             Assert.Single(System.Text.RegularExpressions.Regex.Matches(once, "\"Dow4Kills\":"));
-            long seen = Notes().Length;
+            int seen = h.Notes().Length;
             ClickWatch(f);
             h.Run("wait 0.3", "key F10", "click \"Faster\"", "click \"Faster\"", "wait 15");
             Assert.False(AutoSave.Watching);
             Thread.Sleep(300);
-            Assert.DoesNotContain("kill log added", Notes()[(int)seen..]);
+            Assert.DoesNotContain("kill log added", h.Notes(from: seen));
             Assert.Equal(once, File.ReadAllText(f));
         }
         finally { Done(f); }
