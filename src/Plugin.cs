@@ -66,7 +66,6 @@ public class Plugin : BasePlugin
         OtherInstalled = PluginPresent("Dow4Replays.dll");
         Dir = Path.Combine(Paths.BepInExRootPath, "observer");
         Directory.CreateDirectory(Dir);
-        Settings.Load();
         try
         {
             var s = Path.Combine(Dir, "notes.txt");
@@ -75,6 +74,7 @@ public class Plugin : BasePlugin
             if (File.Exists(s) && new FileInfo(s).Length > 1048576) File.Move(s, Path.Combine(Dir, "notes.old.txt"), true);
         }
         catch { }
+        Settings.Load();
         ReplayDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "DawnOfWar4", "Replays");
         Directory.CreateDirectory(ReplayDir);
 

@@ -34,10 +34,11 @@ public class StartTests
         Assert.Contains("Dow4Observer 0.5.0 loaded, replays in " + NextStart.File("home/Documents/DawnOfWar4/Replays"), NextStart.Output);
         Assert.Contains("Dow4Replays.dll is also installed", NextStart.Output);
         Assert.Contains("Dow4Replays is also installed and stays off", NextStart.Screens[3]);
-        Assert.True(new FileInfo(NextStart.File("BepInEx/observer/notes.old.txt")).Length > 1048576);
+        Assert.Equal(1048577, new FileInfo(NextStart.File("BepInEx/observer/notes.old.txt")).Length);
         var notes = new FileInfo(NextStart.File("BepInEx/observer/notes.txt"));
         Assert.True(notes.Length < 100000);
         Assert.Contains("Dow4Observer 0.5.0 started", File.ReadAllText(notes.FullName));
+        Assert.Contains("panels restored: ", File.ReadAllText(notes.FullName));
     }
 
     [Fact]
