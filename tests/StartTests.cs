@@ -39,6 +39,19 @@ public class StartTests
         Assert.True(notes.Length < 100000);
         Assert.Contains("Dow4Observer 0.5.0 started", File.ReadAllText(notes.FullName));
         Assert.Contains("panels restored: ", File.ReadAllText(notes.FullName));
+        // A note written before the rotation would race it, so more starts are tried, one by one.
+        for (int i = 0; i < 10; i++)
+        {
+            var start = new Fresh(f =>
+            {
+                Directory.CreateDirectory(Path.Combine(f.Folder, "BepInEx/observer"));
+                File.WriteAllText(Path.Combine(f.Folder, "BepInEx/observer/notes.txt"), new string('n', 1048577));
+                File.WriteAllText(Path.Combine(f.Folder, "BepInEx/observer/panels.txt"), "feed=False\n");
+                return new[] { "sleep 0.3" };
+            });
+            Assert.Equal(1048577, new FileInfo(Path.Combine(start.Folder, "BepInEx/observer/notes.old.txt")).Length);
+            Assert.Contains("panels restored: ", File.ReadAllText(Path.Combine(start.Folder, "BepInEx/observer/notes.txt")));
+        }
     }
 
     [Fact]
@@ -48,7 +61,6 @@ public class StartTests
         File.Delete(file);
         Plugin.Commands = null;
         StandInGame.Commands.RegisterDebugCommands();
-        Plugin.Commands ??= StandInGame.Commands;
         Assert.Same(StandInGame.Commands, Plugin.Commands);
         var lines = File.ReadAllLines(file);
         Assert.Contains("SaveLocalServerReplay | Writes the replay of the running or last local server match | string path", lines);
