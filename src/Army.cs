@@ -151,8 +151,8 @@ namespace Dow4Observer
             if (unknown.Add(id)) Plugin.Note("unit id without name: " + id);
             var p = id.Split('_');
             // For example, "sm_tactical_squad" gives "Tactical", because only the second part is
-            // used.
-            return p.Length > 1 ? char.ToUpper(p[1][0]) + p[1].Substring(1) : id;
+            // used. An empty second part, as in "sm__x", gives the id itself.
+            return p.Length > 1 && p[1].Length > 0 ? char.ToUpper(p[1][0]) + p[1].Substring(1) : id;
         }
 
         private static float nextScan;

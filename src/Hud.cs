@@ -382,8 +382,8 @@ namespace Dow4Observer
             catch
             {
                 // If flat drawing throws, IMGUI's own box showing the title stands in.
-                GUI.Box(r, title);
                 GUI.Box(r, "");
+                GUI.Box(r, title);
             }
             // True means the caller should draw the window body.
             return !shut;

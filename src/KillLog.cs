@@ -270,7 +270,7 @@ namespace Dow4Observer
             {
                 if (!first) sb.Append(',');
                 first = false;
-                sb.Append('[').Append(s.Id).Append(',').Append(s.Slot).Append(',').Append(Esc(s.Ident)).Append(',').Append(s.Tick).Append(',').Append(s.Kind).Append(']');
+                sb.Append('[').Append(s.Id).Append(',').Append(s.Slot).Append(',').Append(Esc(s.Ident)).Append(',').Append(s.Tick.ToString(System.Globalization.CultureInfo.InvariantCulture)).Append(',').Append(s.Kind).Append(']');
             }
             sb.Append("],\"strings\":[");
             // Kill rows hold string indexes into this array, so its order must match the order in

@@ -192,7 +192,7 @@ namespace Dow4Observer
             {
                 float cp = res.GetResource(slot, ResourceType.CommandPoints);
                 float max = res.GetResourceLimit(slot, ResourceType.CommandPoints);
-                if (faction == KingArt.BattleLib.Config.Faction.Necron)
+                if (faction == KingArt.BattleLib.Config.Faction.AdeptusMechanicus)
                 {
                     int lvl = NoosphereLevel(g, slot, out int best);
                     m.Label = "NOOSPHERE";

@@ -11,6 +11,9 @@ namespace Dow4Observer
     {
         private static Dictionary<string, string> game;
         private static Dictionary<string, string> desc;
+        // Badge and stratagem names found by prefix or built from words, kept apart from the table
+        // so the prefix search never matches them.
+        private static readonly Dictionary<string, string> learned = new(StringComparer.OrdinalIgnoreCase);
 
         // Descriptions from descriptions.tsv: file lines are identifier TAB text with newlines escaped.
         internal static string Desc(string id)
@@ -59,15 +62,16 @@ namespace Dow4Observer
             // A table key that extends this identifier, or that it extends, gives the name; otherwise the words after the first two make it, without s-and-digit tokens.
             if (id.StartsWith("bdg_", StringComparison.OrdinalIgnoreCase) || id.StartsWith("strat_", StringComparison.OrdinalIgnoreCase))
             {
+                if (learned.TryGetValue(id, out n)) return n;
                 // Matches a prefix in either direction and takes the first hit in dictionary
                 // order.
                 var hit = game.FirstOrDefault(kv => kv.Key.StartsWith(id, StringComparison.OrdinalIgnoreCase) || id.StartsWith(kv.Key, StringComparison.OrdinalIgnoreCase));
-                if (hit.Value != null) { game[id] = hit.Value; return hit.Value; }  // learned: one lookup per id per run
+                if (hit.Value != null) { learned[id] = hit.Value; return hit.Value; }  // learned: one lookup per id per run
                 // "strat_ork_big_s2_shoota" drops "strat" and "ork", then the token "s2", and
                 // gives "Big Shoota"; only a lowercase s counts.
                 var words = id.Split('_').Skip(2).Where(w => w.Length > 0 && !(w.Length == 2 && w[0] == 's' && char.IsDigit(w[1])));
                 n = string.Join(" ", words.Select(w => char.ToUpperInvariant(w[0]) + w.Substring(1)));
-                game[id] = n;                                                       // cache misses too: one decode per id per run
+                learned[id] = n;                                                    // cache misses too: one decode per id per run
                 return n;
             }
             return Army.Name(id);

@@ -531,7 +531,7 @@ internal static class Observe
                 if (done && !prev.Done) Add(g, sl, "built", "built " + Names.Of(rec.Ident), 0, (rec.X, rec.Y));
                 if (prev.Slot != sl) Add(g, sl, "built", "took " + Names.Of(rec.Ident), 0, (rec.X, rec.Y));
                 // a finished structure that is no longer finished was destroyed
-                if (prev.Done && !done) Add(g, sl, "lost", "destroyed " + Names.Of(rec.Ident), 0, (rec.X, rec.Y));
+                if (prev.Done && !done) Add(g, sl, "slost", "destroyed " + Names.Of(rec.Ident), 0, (rec.X, rec.Y));
             }
             else newOnes.Add(rec);
             now[key] = rec;

@@ -157,7 +157,7 @@ public class Plugin : BasePlugin
             Run("SaveLocalServerReplay", path);
             Note("saved replay -> " + path + " exists=" + System.IO.File.Exists(path) + " size=" + (System.IO.File.Exists(path) ? new System.IO.FileInfo(path).Length : 0));
         }
-        catch (Exception e) { Note("save failed: " + e); }
+        catch (Exception e) { Note("save failed: " + e); return null; }
         return path;
     }
 }

@@ -260,9 +260,9 @@ static class Skin
             string stem = "icon_con_" + id.Substring(4);                  // match without the "_s" suffix
             // E.g. "bdg_foo_s2" gives stem "icon_con_foo_s2"; cutting at the last "_s" leaves
             // "icon_con_foo", and any file starting with that matches. A cut of 0 or -1 skips this
-            // step.
+            // step, as does an "_s" that starts a word, as in "_shoota", rather than a suffix.
             int cut = stem.LastIndexOf("_s");
-            if (cut > 0)
+            if (cut > 0 && stem.Substring(cut + 2).All(char.IsDigit))
             {
                 // HashSet order is unspecified, so with several prefix matches the chosen file is
                 // whichever enumerates first.

@@ -162,12 +162,12 @@ namespace Dow4Observer
         /// <summary>
         /// applied lists the maps patched by the latest ApplyMaps. modJson keeps each map file's
         /// raw JSON by map name, for the lobby fix and PatchStarting. originals is never cleared,
-        /// so it keeps each map's first unpatched slots and teams across reapplications.
+        /// so it keeps each config's first unpatched slots and teams across reapplications.
         /// </summary>
         static readonly List<string> applied = new List<string>();
         static readonly Dictionary<string, string> modJson = new Dictionary<string, string>();
-        static readonly Dictionary<string, (BattleSlotsConfig, Il2CppSystem.Collections.Generic.List<TeamConfig>)> originals
-            = new Dictionary<string, (BattleSlotsConfig, Il2CppSystem.Collections.Generic.List<TeamConfig>)>();
+        static readonly Dictionary<IntPtr, (BattleSlotsConfig, Il2CppSystem.Collections.Generic.List<TeamConfig>)> originals
+            = new Dictionary<IntPtr, (BattleSlotsConfig, Il2CppSystem.Collections.Generic.List<TeamConfig>)>();
 
         // For every map file in the maps folder, overlays its battle slots and
         // teams on the loaded single and multiplayer configs, keeping the
@@ -198,12 +198,12 @@ namespace Dow4Observer
                     {
                         var cur = BattleSerializationUtil.LoadScenarioConfig(name, isMP, true);
                         if (cur == null) continue;
-                        // An original is stored only once per name and only from a config without
-                        // the spectator slot, so reapplying after a restore never stores a patched
-                        // config as the original. The single-player pass runs first, so it
-                        // supplies the original when both configs exist.
-                        if (!originals.ContainsKey(name) && !HasSlot(cur))
-                            originals[name] = (cur.BattleSlotsConfig, cur.TeamConfigs);
+                        // An original is stored only once per config and only from a config
+                        // without the spectator slot, so reapplying after a restore never stores a
+                        // patched config as the original. The single-player and multiplayer
+                        // configs of a name each keep their own.
+                        if (!originals.ContainsKey(cur.Pointer) && !HasSlot(cur))
+                            originals[cur.Pointer] = (cur.BattleSlotsConfig, cur.TeamConfigs);
                         // The JSON is deserialized again on each pass, so the two configs receive
                         // separate objects.
                         var mod = JsonConvert.DeserializeObject(json, scType, s)?.TryCast<ScenarioConfig>();
@@ -305,7 +305,7 @@ namespace Dow4Observer
                 // Acts only on a config that currently holds the spectator slot; an unpatched
                 // config is left alone.
                 if (sc == null || string.IsNullOrEmpty(sc.Identifier) || !HasSlot(sc)) return;
-                if (!originals.TryGetValue(sc.Identifier, out var orig))
+                if (!originals.TryGetValue(sc.Pointer, out var orig))
                 { Plugin.Note("no original map stored for " + sc.Identifier + " at " + where); return; }
                 sc._BattleSlotsConfig_k__BackingField = orig.Item1;
                 sc._TeamConfigs_k__BackingField = orig.Item2;

@@ -93,7 +93,10 @@ internal static class UiArt
             int w = m.GetProperty("w").GetInt32();
             int h = m.GetProperty("h").GetInt32();
             // On disk, spaces in the name become underscores.
-            byte[] rgba = File.ReadAllBytes(Path.Combine(Dir, name.Replace(' ', '_') + ".rgba"));
+            string file = Path.Combine(Dir, name.Replace(' ', '_') + ".rgba");
+            if (!File.Exists(file)) return null;
+            byte[] rgba = File.ReadAllBytes(file);
+            if (rgba.Length != w * h * 4) return null;
 
             // RGBA32 without mipmaps; LoadRawTextureData copies the bytes
             // straight in.

@@ -127,8 +127,10 @@ internal static class SiteBrowser
         string map = new(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(s.Map ?? "match", char.IsLetterOrDigit)));
         var when = System.DateTimeOffset.FromUnixTimeMilliseconds((long)(s.Played * 1000)).LocalDateTime;
         // The name joins local play time to the minute, the map and the site id, so Have finds a
-        // replay downloaded earlier.
-        return Path.Combine(Plugin.ReplayDir, $"{when:yyyy-MM-dd_HH-mm}_{map}_site-{s.Id}.replay");
+        // replay downloaded earlier. Characters a file name cannot hold, such as path separators,
+        // are dropped from the id, so the file stays in the replay folder.
+        string id = string.Concat(s.Id.Split(Path.GetInvalidFileNameChars()));
+        return Path.Combine(Plugin.ReplayDir, $"{when:yyyy-MM-dd_HH-mm}_{map}_site-{id}.replay");
     }
 
     internal static bool Have(SiteReplay s) => File.Exists(LocalPath(s));

@@ -64,6 +64,11 @@ public class KillLogScenarioTests
             Assert.True(KillLog.Matches("MP_ANCIENTRUINS_2P_01"));
             Assert.False(KillLog.Matches("mp_Other_2p_01"));
             Assert.False(KillLog.Matches(""));
+            // A culture with its own minus sign still writes JSON numbers, as a rebuilt squad's tick -1.
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("sv-SE");
+            try { Assert.Contains(JsonDocument.Parse(KillLog.Json()).RootElement.GetProperty("squads").EnumerateArray(), s => s[3].GetInt32() == -1); }
+            finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
         }
         finally { h.Run("end"); }
     }

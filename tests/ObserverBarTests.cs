@@ -44,6 +44,10 @@ public class ObserverBarTests
         {
             var shown = Texts();
             foreach (var t in Bar) Assert.Contains(t, shown);
+            // Noosphere pips are the Adeptus Mechanicus meter; Necrons get the command meter.
+            var g = KingArt.Application.StandInGame.Service;
+            Assert.Equal("NOOSPHERE", Meters.Faction(g, KingArt.BattleLib.Factions.BattleSlotId.Slot2, KingArt.BattleLib.Config.Faction.AdeptusMechanicus).Label);
+            Assert.Equal("COMMAND", Meters.Faction(g, KingArt.BattleLib.Factions.BattleSlotId.Slot1, KingArt.BattleLib.Config.Faction.Necron).Label);
             Assert.Contains(shown, t => System.Text.RegularExpressions.Regex.IsMatch(t, @"^Waaagh! \d+s$"));   // on cooldown
             // Each panel's texts follow its own player: the Orks' army and stratagem before Cato.
             Assert.True(shown.IndexOf("Gorbag  (POV)") < shown.FindIndex(t => t.StartsWith("Waaagh")));

@@ -197,6 +197,14 @@ public class PanelTests : IDisposable
     }
 
     [Fact]
+    public void NamesOutsideTheTablesComeFromTheIdsOwnWords()
+    {
+        Assert.Equal("Kustom", Names.Of("strat_ork_kustom"));
+        Assert.Equal("Kustom Shoota", Names.Of("strat_ork_kustom_shoota"));
+        Assert.Equal("sm__x", Names.Of("sm__x"));
+    }
+
+    [Fact]
     public void UnitStatsAreFoundByIdentifierWithOrWithoutPrefixInAnyCaseOrByItsStart()
     {
         Assert.Equal(500f, Inspect.Value("unit_spm_predator"));

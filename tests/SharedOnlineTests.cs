@@ -143,5 +143,7 @@ public class SharedOnlineTests
         Assert.Equal(Path.Combine(h.ReplayDir, When(1796928000.5) + "_RuinedKeep2_site-77.replay"),
             SiteBrowser.LocalPath(new SiteReplay { Id = "77", Map = "Ruined Keep 2!", Played = 1796928000.5 }));
         Assert.Equal(When(0) + "_match_site-8.replay", Path.GetFileName(SiteBrowser.LocalPath(new SiteReplay { Id = "8", Map = null })));
+        // An id with path separators still names a file in the replay folder.
+        Assert.Equal(h.ReplayDir, Path.GetDirectoryName(SiteBrowser.LocalPath(new SiteReplay { Id = "../../9", Map = "m" })));
     }
 }

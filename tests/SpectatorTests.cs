@@ -52,6 +52,10 @@ public class SpectatorTests
             h.Run("battle battles/ancient_ruins.json", "wait 1");
             Assert.Same(Cached, g.ScenarioConfig);
             Assert.Equal(2, Slots(Cached));
+            // The single-player config of the map gets its own originals back, not the multiplayer one's.
+            var single = BattleSerializationUtil.LoadScenarioConfig(Map, false, true);
+            Spectator.RestoreOriginal(single, "test");
+            Assert.NotSame(Cached.BattleSlotsConfig, single.BattleSlotsConfig);
             h.Run("end", "wait 1");
             Assert.Equal(3, Slots(Cached));
 
