@@ -243,7 +243,7 @@ public class Browser : MonoBehaviour
         float w = Mathf.Min(1100 * k, Screen.width - 40 * k), x = Screen.width - w - 40 * k, y = 160 * k, row = 34 * k, pad = 10 * k;
 
         // If Hud.Window returns false, nothing else of the browser is drawn this pass.
-        if (!Hud.Window(new Rect(x, y, w, row * 18 + pad * 2 + 12 * k), "Dow4Observer 0.5.0 · replays    F10 close", k)) return;
+        if (!Hud.Window(new Rect(x, y, w, row * 18 + pad * 2 + 12 * k), $"Dow4Observer {Plugin.Version} · replays    F10 close", k)) return;
 
         float cy = y + 46 * k;
         float tabw = 170 * k;
@@ -354,7 +354,7 @@ public class Browser : MonoBehaviour
             var batch = SiteBrowser.Items;
             pages = SiteBrowser.Pages;
 
-            foreach (var r in batch.Take(12))
+            foreach (var r in batch.Take(SiteBrowser.Per))
             {
                 // Played is in seconds since the Unix epoch; it is scaled to milliseconds and
                 // shown in local time.

@@ -263,7 +263,7 @@ namespace Dow4Observer
         {
             var sb = new StringBuilder(64 + kills.Count * 32 + squads.Count * 48);
             sb.Append("{\"v\":1,\"from\":").Append(Math.Max(0, firstTick)).Append(",\"to\":").Append(lastTick);
-            sb.Append(",\"mod\":").Append(Esc("Dow4Observer 0.5.0"));
+            sb.Append(",\"mod\":").Append(Esc("Dow4Observer " + Plugin.Version));
             sb.Append(",\"squads\":[");
             bool first = true;
             foreach (var s in squads.Values)

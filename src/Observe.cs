@@ -370,7 +370,7 @@ internal static class Observe
         if (ent == null) return;
         var now = new Dictionary<int, UnitRec>();
         // Slot 3 is skipped in spectator matches, and slot 0 or below always is.
-        int spec = Spectator.IsSpectatorMatch(g) ? 3 : -1;
+        int spec = Spectator.IsSpectatorMatch(g) ? Spectator.Slot : -1;
 
         foreach (var kv in ent._entityIdToActorId)
         {
@@ -497,7 +497,7 @@ internal static class Observe
         var sa = g.BattleView.StructureSystemActor;
         if (sa == null) return;
         var conquer = g.BattleView.ConquerSystemActor?._entityIdToActorId;
-        int spec = Spectator.IsSpectatorMatch(g) ? 3 : -1;
+        int spec = Spectator.IsSpectatorMatch(g) ? Spectator.Slot : -1;
 
         var now = new Dictionary<int, StructRec>();
         var newOnes = new List<StructRec>();

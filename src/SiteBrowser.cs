@@ -49,7 +49,7 @@ internal static class SiteBrowser
     {
         if (http != null) return http;
         http = new HttpClient { Timeout = System.TimeSpan.FromSeconds(30) };
-        http.DefaultRequestHeaders.UserAgent.ParseAdd("Dow4Observer/0.5.0");
+        http.DefaultRequestHeaders.UserAgent.ParseAdd("Dow4Observer/" + Plugin.Version);
         return http;
     }
 

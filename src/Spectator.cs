@@ -278,7 +278,7 @@ namespace Dow4Observer
                     // Each user in slots 1 to 3 gets the team with its slot's number; for example,
                     // a user in slot 3 with Team "1" gets Team "3". Other slots are left
                     // unchanged.
-                    if (slot < 1 || slot > 3) continue;
+                    if (slot < 1 || slot > Slot) continue;
                     u.Properties.TryGetValue("Team", out var oldTeam);
                     var newTeam = slot.ToString();
                     sb.Append($" slot{slot} {(u.IsAi ? "AI" : "player")} team {oldTeam}->{newTeam}");
