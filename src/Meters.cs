@@ -122,7 +122,7 @@ namespace Dow4Observer
                     result.Add(info);
                 }
                 if (logged.Add((int)slot))
-                    Plugin.Note($"stratagems slot {(int)slot}: " + string.Join(", ", System.Linq.Enumerable.Select(result, r => $"{r.Identifier} icon={r.Icon} cd={r.Cooldown:0} cost={r.Cost} hidden={r.Hidden}")));
+                    Plugin.Note($"stratagems slot {(int)slot}: " + string.Join(", ", result.Select(r => $"{r.Identifier} icon={r.Icon} cd={r.Cooldown:0} cost={r.Cost} hidden={r.Hidden}")));
             }
             catch (System.Exception ex) { stratBroken = true; Plugin.Note("stratagems unavailable: " + ex); }
             return result;

@@ -397,8 +397,7 @@ internal static class Observe
                 }
                 // A reused record keeps the Slot, Ident and Value from its first sighting. Value
                 // comes from Inspect.Value once, when the army is first seen.
-                var prev = units.TryGetValue(top, out var p) ? p : new UnitRec { Slot = sl, Ident = ident, Value = Inspect.Value(ident) };
-                rec = prev;
+                rec = units.TryGetValue(top, out var p) ? p : new UnitRec { Slot = sl, Ident = ident, Value = Inspect.Value(ident) };
                 // Cleared so that only a position read in this scan counts. The loop below falls
                 // back to the old position when none is found.
                 rec.HasPos = false;
@@ -746,8 +745,7 @@ internal static class Observe
             if (rec.Done) continue;            // finished buildings are on the map, not in the queue
             var s = SideOf(g, rec.Slot);
             if (s == null) continue;
-            float p = rec.Progress;
-            s.Production.Add(new Line { Text = $"<color=#a0c8ff>{Names.Of(rec.Ident)}</color>", Id = rec.Ident, Progress = p });
+            s.Production.Add(new Line { Text = $"<color=#a0c8ff>{Names.Of(rec.Ident)}</color>", Id = rec.Ident, Progress = rec.Progress });
         }
 
         // --- upgrades running on each entity, then research ---

@@ -121,7 +121,7 @@ namespace Dow4Observer
         internal static void WatchCheck()
         {
             if (!Watching) return;
-            var g = global::Dow4Observer.ReplayControl.Game();
+            var g = ReplayControl.Game();
             bool loaded = g != null && g.IsBattleRunning && g.BattleView != null;
             float since = UnityEngine.Time.realtimeSinceStartup - WatchSince;
             if (!loaded)
@@ -440,7 +440,7 @@ namespace Dow4Observer
             if (!Plugin.Is(__instance, "KingArt.DebugCommands.Internal.Services.DebugCommandsService"))
                 return;
             Plugin.Commands = __instance;
-            global::Dow4Observer.ReplayControl.ForgetProvider();
+            ReplayControl.ForgetProvider();
             try
             {
                 var sb = new System.Text.StringBuilder();

@@ -162,7 +162,7 @@ namespace Dow4Observer
                     if (!queue.TryTake(out path, 1500)) { if (dirty) Save(); continue; }
                     // Removed before parsing so a file rewritten mid-parse can be queued again by
                     // Get.
-                    bool ignore; queued.TryRemove(path, out ignore);
+                    queued.TryRemove(path, out _);
                     try
                     {
                         var fi = new FileInfo(path);

@@ -88,12 +88,12 @@ internal static class Research
         if (names.TryGetValue(id, out var n)) return n;
         // With no exact hit, the first entry whose key is a prefix of the id, or has the id as a
         // prefix, wins, in the dictionary's enumeration order.
-        var near = System.Linq.Enumerable.FirstOrDefault(names, kv => id.StartsWith(kv.Key, StringComparison.OrdinalIgnoreCase)
+        var near = names.FirstOrDefault(kv => id.StartsWith(kv.Key, StringComparison.OrdinalIgnoreCase)
             || kv.Key.StartsWith(id, StringComparison.OrdinalIgnoreCase));
         // When nothing matches, FirstOrDefault gives a default pair whose Value is null.
         if (near.Value != null) { names[id] = near.Value; return near.Value; }
         // Last resort, show the id itself made readable.
-        n = string.Join(" ", System.Linq.Enumerable.Skip(id.Split('_'), 2)
+        n = string.Join(" ", id.Split('_').Skip(2)
             .Where(w => w.Length > 0).Select(w => char.ToUpperInvariant(w[0]) + w[1..]));
         // Example: an id a_b_plasma_gun drops its first two parts and becomes "Plasma Gun"; an id
         // with two or fewer parts becomes an empty name. Every result is cached, so each id is

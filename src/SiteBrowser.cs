@@ -124,7 +124,7 @@ internal static class SiteBrowser
     {
         // Only the letters and digits of the map name are kept, or of "match" when it is null:
         // "Ruined Keep" becomes RuinedKeep.
-        string map = new(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(s.Map ?? "match", char.IsLetterOrDigit)));
+        string map = new((s.Map ?? "match").Where(char.IsLetterOrDigit).ToArray());
         var when = System.DateTimeOffset.FromUnixTimeMilliseconds((long)(s.Played * 1000)).LocalDateTime;
         // The name joins local play time to the minute, the map and the site id, so Have finds a
         // replay downloaded earlier. Characters a file name cannot hold, such as path separators,
@@ -152,7 +152,7 @@ internal static class SiteBrowser
                 var data = await Http().GetByteArrayAsync(s.Download);
                 // Data that is empty, one byte long or not starting with '{' is refused before
                 // anything is written.
-                if (data.Length < 2 || data[0] != (byte)'{')
+                if (data.Length < 2 || data[0] != '{')
                     throw new System.Exception("the site did not send a replay file");
                 // The bytes go to a .part file first and are then moved into place, so the final
                 // path never holds a half-written replay.
