@@ -83,19 +83,19 @@ namespace Dow4Observer
             fillMode = 4;
             // Order is preference: a texture draw, then a box tinted by backgroundColor, then one
             // tinted by GUI.color, then an untinted box.
-            Action<int, Action>[] fills =
+            Action[] fills =
             {
-                (i, a) => { GUI.DrawTexture(r, Tex(Color.red)); },
-                (i, a) => { BoxFill(r, Color.red, true); },
-                (i, a) => { BoxFill(r, Color.red, false); },
-                (i, a) => { GUI.Box(r, ""); },
+                () => GUI.DrawTexture(r, Tex(Color.red)),
+                () => BoxFill(r, Color.red, true),
+                () => BoxFill(r, Color.red, false),
+                () => GUI.Box(r, ""),
             };
 
             for (int i = 0; i < fills.Length; i++)
             {
                 // The first path that runs without throwing sets fillMode to its index, and the
                 // break stops the loop there.
-                try { fills[i](i, null); fillMode = i; } catch (Exception e) { Plugin.Note($"fill mode {i} unavailable: {e.Message}"); continue; }
+                try { fills[i](); fillMode = i; } catch (Exception e) { Plugin.Note($"fill mode {i} unavailable: {e.Message}"); continue; }
                 break;
             }
 

@@ -506,13 +506,13 @@ internal static class Inspect
         if (!string.IsNullOrEmpty(i.State) && iy + 18 * k <= y + pic) Hud.Text(new Rect(tx, iy, tr - tx, 18 * k), $"<color=#ffffff80>{Pretty(i.State)}</color>", Hud.small);
         y += pic + 10 * k;
 
-        var cols = new List<ValueTuple<string, string, string>>(); // icon, number, annotation
-        if (i.HasDamage) cols.Add(new ValueTuple<string, string, string>("generic_icon_armor", Num(i.Armor), "Armour"));
-        if (i.Invuln > 0.001f) cols.Add(new ValueTuple<string, string, string>("generic_icon_armor", $"{i.Invuln * 100:0}%", "Invuln save"));
-        if (i.Pen > 0) cols.Add(new ValueTuple<string, string, string>("generic_icon_armorpen", Num(i.Pen), "Armour pen"));
-        if (i.AocMax > 0) cols.Add(new ValueTuple<string, string, string>("generic_icon_armor", $"{i.Aoc:0}/{i.AocMax:0}", "Contempt"));
-        if (st != null && st.Speed > 0) cols.Add(new ValueTuple<string, string, string>(null, Num(st.Speed), "Speed"));
-        if (st != null && st.Value > 0) cols.Add(new ValueTuple<string, string, string>("generic_icon_requisition", Num(st.Value), "Cost"));
+        var cols = new List<(string, string, string)>(); // icon, number, annotation
+        if (i.HasDamage) cols.Add(("generic_icon_armor", Num(i.Armor), "Armour"));
+        if (i.Invuln > 0.001f) cols.Add(("generic_icon_armor", $"{i.Invuln * 100:0}%", "Invuln save"));
+        if (i.Pen > 0) cols.Add(("generic_icon_armorpen", Num(i.Pen), "Armour pen"));
+        if (i.AocMax > 0) cols.Add(("generic_icon_armor", $"{i.Aoc:0}/{i.AocMax:0}", "Contempt"));
+        if (st != null && st.Speed > 0) cols.Add((null, Num(st.Speed), "Speed"));
+        if (st != null && st.Value > 0) cols.Add(("generic_icon_requisition", Num(st.Value), "Cost"));
         if (cols.Count > 0)
         {
             // Cells share the inner width equally, so with 4 entries each gets a quarter.
@@ -631,7 +631,7 @@ internal static class Inspect
         /// Each entry is armour class, low and high damage, in the order light, heavy, vehicle,
         /// building.
         /// </summary>
-        public readonly List<ValueTuple<string, int, int>> Vs = new();
+        public readonly List<(string, int, int)> Vs = new();
         /// <summary>
         /// Sum of all numeric cost fields, or 0 when unknown.
         /// </summary>
@@ -664,24 +664,24 @@ internal static class Inspect
     {
         // All rows are gathered before the window opens, so the height can be worked out from
         // their number. Unlike the skinned panel, no icons or faction tint are used.
-        var rows = new List<ValueTuple<string, string>>();
-        rows.Add(new ValueTuple<string, string>("Owner", string.IsNullOrEmpty(i.Faction) ? i.Owner : $"{i.Owner}  ({i.Faction})"));
-        if (i.MaxModels > 0) rows.Add(new ValueTuple<string, string>("Models", $"{i.Models}/{i.MaxModels}"));
+        var rows = new List<(string, string)>();
+        rows.Add(("Owner", string.IsNullOrEmpty(i.Faction) ? i.Owner : $"{i.Owner}  ({i.Faction})"));
+        if (i.MaxModels > 0) rows.Add(("Models", $"{i.Models}/{i.MaxModels}"));
         // The percentage is worked out only under MaxHp > 0, so it never divides by zero.
-        if (i.MaxHp > 0) rows.Add(new ValueTuple<string, string>("Health", $"{i.Hp:0}/{i.MaxHp:0}  ({i.Hp / i.MaxHp * 100f:0}%)"));
-        if (i.HasDamage) rows.Add(new ValueTuple<string, string>("Armour", $"{i.Armor:0.#}" + (i.Invuln > 0.001f ? $"   invuln {i.Invuln * 100:0}%" : "")));
-        if (i.AocMax > 0) rows.Add(new ValueTuple<string, string>("Contempt", $"{i.Aoc:0}/{i.AocMax:0}"));
-        if (i.Pen > 0) rows.Add(new ValueTuple<string, string>("Armour pen.", $"{i.Pen:0.#}"));
-        if (i.Vet >= 0) rows.Add(new ValueTuple<string, string>("Veterancy", i.VetNext && i.XpNext > 0 ? $"rank {i.Vet}   {i.Xp:0}/{i.XpNext:0} xp" : $"rank {i.Vet} (max)"));
-        if (!string.IsNullOrEmpty(i.State)) rows.Add(new ValueTuple<string, string>("Doing", i.State));
+        if (i.MaxHp > 0) rows.Add(("Health", $"{i.Hp:0}/{i.MaxHp:0}  ({i.Hp / i.MaxHp * 100f:0}%)"));
+        if (i.HasDamage) rows.Add(("Armour", $"{i.Armor:0.#}" + (i.Invuln > 0.001f ? $"   invuln {i.Invuln * 100:0}%" : "")));
+        if (i.AocMax > 0) rows.Add(("Contempt", $"{i.Aoc:0}/{i.AocMax:0}"));
+        if (i.Pen > 0) rows.Add(("Armour pen.", $"{i.Pen:0.#}"));
+        if (i.Vet >= 0) rows.Add(("Veterancy", i.VetNext && i.XpNext > 0 ? $"rank {i.Vet}   {i.Xp:0}/{i.XpNext:0} xp" : $"rank {i.Vet} (max)"));
+        if (!string.IsNullOrEmpty(i.State)) rows.Add(("Doing", i.State));
         var st = StatsFor(i.Identifier);
         if (st != null)
         {
-            if (st.Role.Length > 0) rows.Add(new ValueTuple<string, string>("Role", st.Role));
-            if (st.Speed > 0) rows.Add(new ValueTuple<string, string>("Speed", $"{st.Speed:0.#}"));
+            if (st.Role.Length > 0) rows.Add(("Role", st.Role));
+            if (st.Speed > 0) rows.Add(("Speed", $"{st.Speed:0.#}"));
             foreach (var w in st.Weapons)
-                rows.Add(new ValueTuple<string, string>(w.Kind, Num(w.Dps) + " dps · AP " + w.Ap + (w.Range > 0 ? $" · {w.Range:0} m" : "") + (w.Blast ? " · blast" : "")));
-            if (st.Vs.Count > 0) rows.Add(new ValueTuple<string, string>("Damage vs", string.Join(" · ", st.Vs.Select(v => v.Item1 + " " + (v.Item2 == v.Item3 ? v.Item2.ToString() : $"{v.Item2}-{v.Item3}")))));
+                rows.Add((w.Kind, Num(w.Dps) + " dps · AP " + w.Ap + (w.Range > 0 ? $" · {w.Range:0} m" : "") + (w.Blast ? " · blast" : "")));
+            if (st.Vs.Count > 0) rows.Add(("Damage vs", string.Join(" · ", st.Vs.Select(v => v.Item1 + " " + (v.Item2 == v.Item3 ? v.Item2.ToString() : $"{v.Item2}-{v.Item3}")))));
         }
         // "none" is listed whenever nothing is slotted, even if upgrades are in progress below it.
         var upg = i.Upgrades.Count > 0 ? i.Upgrades.Select(UpgradeName).ToList() : new List<string> { "none" };
