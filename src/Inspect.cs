@@ -276,7 +276,7 @@ internal static class Inspect
         }
         // Any type other than Unit or SlaveEntity counts as a building, which skips the unit icon
         // lookup.
-        info.Building_ = e0.Type != EntityType.Unit && e0.Type != EntityType.SlaveEntity;
+        info.IsBuilding = e0.Type != EntityType.Unit && e0.Type != EntityType.SlaveEntity;
 
         var grp = new Army.Group();
         Army.Stats(bv, main, grp);
@@ -458,7 +458,7 @@ internal static class Inspect
         y += head;
         var icx = new Rect(x + pad, y, pic, pic);
         Hud.Slot(icx, k);
-        var icn = i.Building_ ? null : Icons.Get(Icons.KeyFor(i.Identifier, i.Sub));
+        var icn = i.IsBuilding ? null : Icons.Get(Icons.KeyFor(i.Identifier, i.Sub));
         if (icn == null) icn = Skin.Icon(i.Identifier);
         if (icn != null) Skin.Pic(new Rect(icx.x + 6 * k, icx.y + 6 * k, icx.width - 12 * k, icx.height - 12 * k), icn);
         // The veterancy star over the icon's top right.
@@ -651,7 +651,7 @@ internal static class Inspect
         public string Name, Owner, Faction, State, Identifier, Sub;
         public Faction? Fac;
         public int Team;
-        public bool Hovered, Building_, HasDamage;
+        public bool Hovered, IsBuilding, HasDamage;
         /// <summary>
         /// Upgrades holds slotted upgrade names; Building holds identifiers of upgrades still in
         /// progress.

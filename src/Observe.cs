@@ -514,15 +514,15 @@ internal static class Observe
             // captured power point as a building built
             if (conquer != null && conquer.ContainsKey(key)) continue;
             if (!sa.IsStructure(key, ref probe)) continue;
-            var sa2 = sa.GetStructureActor(probe);
-            if (sa2 == null) continue;
-            int sl = (int)sa2.BattleSlotId;
+            var actor = sa.GetStructureActor(probe);
+            if (actor == null) continue;
+            int sl = (int)actor.BattleSlotId;
             if (sl <= 0 || sl == spec) continue;
             // A structure is done when construction is inactive or at least 0.999 complete, which
             // absorbs float values just short of 1.
-            bool done = !sa2.ConstructionActive || sa2.ConstructionProgressNormalized >= 0.999f;
-            Vector2D v = sa2.Position;
-            var rec = new StructRec { Slot = sl, Ident = sa2.Identifier, Done = done, X = v.X, Y = v.Y, Progress = sa2.ConstructionProgressNormalized };
+            bool done = !actor.ConstructionActive || actor.ConstructionProgressNormalized >= 0.999f;
+            Vector2D v = actor.Position;
+            var rec = new StructRec { Slot = sl, Ident = actor.Identifier, Done = done, X = v.X, Y = v.Y, Progress = actor.ConstructionProgressNormalized };
             // Completion, change of owner and going from done back to not done are checked
             // separately. One scan can therefore add more than one event for the same structure.
             if (structs.TryGetValue(key, out var prev))
@@ -723,11 +723,11 @@ internal static class Observe
                         // line.
                         int queued = p._productionProgressIdToActorId?.Count ?? 0;
                         int live = 0;
-                        if (prog != null) foreach (var pa2 in prog)
+                        if (prog != null) foreach (var progress in prog)
                         {
-                            if (pa2 == null || string.IsNullOrEmpty(pa2.ProductionIdentifier)) continue;
+                            if (progress == null || string.IsNullOrEmpty(progress.ProductionIdentifier)) continue;
                             live++;
-                            s.Production.Add(new Line { Text = Names.Of(pa2.ProductionIdentifier), Id = pa2.ProductionIdentifier, Unit = true, Progress = pa2.ProductionProgressNormalized });
+                            s.Production.Add(new Line { Text = Names.Of(progress.ProductionIdentifier), Id = progress.ProductionIdentifier, Unit = true, Progress = progress.ProductionProgressNormalized });
                         }
                         if (live > 0 && queued > live)
                             s.Production[^1].Text += $"  <color=#ffffff90>+{queued - live} queued</color>";
@@ -975,7 +975,7 @@ internal static class Observe
     private static List<(string, List<(float, string)>, int)> Rows(List<Side> list)
     {
         var rows = new List<(string, List<(float, string)>, int)>();
-        void col(string label, Func<Side, float> f, Func<Side, string> t, int better = 1)
+        void AddRow(string label, Func<Side, float> f, Func<Side, string> t, int better = 1)
         {
             rows.Add((label, list.Select(s => (f(s), t(s))).ToList(), better));
         }
@@ -983,34 +983,34 @@ internal static class Observe
         {
             case 1:
                 // Upkeep is only shown from 0.5 per minute, so rounding never prints a "-0".
-                col("Requisition /min", s => s.ReqIncome, s => $"+{s.ReqIncome:0}" + (s.ReqUpkeep >= 0.5f ? $"  <color=#e04a3a>-{s.ReqUpkeep:0}</color>" : ""));
-                col("Power /min", s => s.PowIncome, s => $"+{s.PowIncome:0}" + (s.PowUpkeep >= 0.5f ? $"  <color=#e04a3a>-{s.PowUpkeep:0}</color>" : ""));
+                AddRow("Requisition /min", s => s.ReqIncome, s => $"+{s.ReqIncome:0}" + (s.ReqUpkeep >= 0.5f ? $"  <color=#e04a3a>-{s.ReqUpkeep:0}</color>" : ""));
+                AddRow("Power /min", s => s.PowIncome, s => $"+{s.PowIncome:0}" + (s.PowUpkeep >= 0.5f ? $"  <color=#e04a3a>-{s.PowUpkeep:0}</color>" : ""));
                 // The bar uses the sum of both banked resources, and the text shows them
                 // separately.
-                col("Banked", s => s.Req + s.Pow, s => $"{s.Req:0} / {s.Pow:0}", 0);
-                col("Earned in total", s => s.Earned, s => $"{s.Earned:0}");
-                col("Spent in total", s => s.Spent, s => $"{s.Spent:0}");
+                AddRow("Banked", s => s.Req + s.Pow, s => $"{s.Req:0} / {s.Pow:0}", 0);
+                AddRow("Earned in total", s => s.Earned, s => $"{s.Earned:0}");
+                AddRow("Spent in total", s => s.Spent, s => $"{s.Spent:0}");
                 break;
             case 2:
-                col("Army value", s => s.ArmyValue, s => $"{s.ArmyValue:0}");
-                col("Squads on the field", s => s.Squads, s => $"{s.Squads}");
-                col("Squads produced", s => s.Produced, s => $"{s.Produced:0}");
+                AddRow("Army value", s => s.ArmyValue, s => $"{s.ArmyValue:0}");
+                AddRow("Squads on the field", s => s.Squads, s => $"{s.Squads}");
+                AddRow("Squads produced", s => s.Produced, s => $"{s.Produced:0}");
                 break;
             case 3:
-                col("Army value killed", s => s.KilledValue, s => $"{s.KilledValue:0}");
-                col("Army value lost", s => s.LostValue, s => $"{s.LostValue:0}", -1);
-                col("Units killed", s => s.Killed, s => $"{s.Killed:0}");
-                col("Units lost", s => s.Lost, s => $"{s.Lost:0}", -1);
-                col("Models lost", s => s.ModelsLost, s => $"{s.ModelsLost:0}", -1);
-                col("Bleed (squad lived)", s => s.Bleed, s => $"{s.Bleed:0}" + (s.BleedValue >= 1 ? $"  <color=#ffffff80>~{s.BleedValue:0} res</color>" : ""), -1);
-                col("Models reinforced", s => s.Reinforced, s => $"{s.Reinforced:0}");
-                col("Damage dealt", s => s.Damage, s => $"{s.Damage:0}");
-                col("Buildings destroyed", s => s.StructuresDestroyed, s => $"{s.StructuresDestroyed:0}");
+                AddRow("Army value killed", s => s.KilledValue, s => $"{s.KilledValue:0}");
+                AddRow("Army value lost", s => s.LostValue, s => $"{s.LostValue:0}", -1);
+                AddRow("Units killed", s => s.Killed, s => $"{s.Killed:0}");
+                AddRow("Units lost", s => s.Lost, s => $"{s.Lost:0}", -1);
+                AddRow("Models lost", s => s.ModelsLost, s => $"{s.ModelsLost:0}", -1);
+                AddRow("Bleed (squad lived)", s => s.Bleed, s => $"{s.Bleed:0}" + (s.BleedValue >= 1 ? $"  <color=#ffffff80>~{s.BleedValue:0} res</color>" : ""), -1);
+                AddRow("Models reinforced", s => s.Reinforced, s => $"{s.Reinforced:0}");
+                AddRow("Damage dealt", s => s.Damage, s => $"{s.Damage:0}");
+                AddRow("Buildings destroyed", s => s.StructuresDestroyed, s => $"{s.StructuresDestroyed:0}");
                 break;
             case 4:
-                col("Points held", s => s.Points, s => $"{s.Points}");
-                col("Buildings", s => s.Structures, s => $"{s.Structures}");
-                col("Research done", s => s.Researched, s => $"{s.Researched:0}");
+                AddRow("Points held", s => s.Points, s => $"{s.Points}");
+                AddRow("Buildings", s => s.Structures, s => $"{s.Structures}");
+                AddRow("Research done", s => s.Researched, s => $"{s.Researched:0}");
                 break;
         }
         return rows;

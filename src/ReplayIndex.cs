@@ -280,7 +280,7 @@ namespace Dow4Observer
                 // are not read. A record that runs past the end stops the scan.
                 while (pos + 14 <= n)
                 {
-                    byte typ = s[pos]; int tick = BitConverter.ToInt32(s, pos + 1); int len = s[pos + 13];
+                    byte typ = s[pos]; int op = BitConverter.ToInt32(s, pos + 1); int len = s[pos + 13];
                     if (pos + 14 + len > n) break;
                     int at = pos + 14;
                     // A type 1 payload shorter than four bytes is skipped.
@@ -289,7 +289,7 @@ namespace Dow4Observer
                     {
                         // Every other event except types 6, 27 and 51 marks its key as an active
                         // operator, and MapOperators walks these keys in ascending order.
-                        if (typ != 6 && typ != 27 && typ != 51) active.Add(tick);
+                        if (typ != 6 && typ != 27 && typ != 51) active.Add(op);
                         if (typ == 0x35 && len > 4)
                         {
                             // Count the factions named in this operator's identifiers.
@@ -297,13 +297,13 @@ namespace Dow4Observer
                             if (c.Success)
                             {
                                 Dictionary<string, int> d;
-                                if (!fac.TryGetValue(tick, out d)) fac[tick] = d = new Dictionary<string, int>();
+                                if (!fac.TryGetValue(op, out d)) fac[op] = d = new Dictionary<string, int>();
                                 // Only the first identifier in a payload is counted, adding one to
                                 // that faction for this key.
                                 string f = c.Groups[1].Value; int k; d[f] = d.TryGetValue(f, out k) ? k + 1 : 1;
                             }
                         }
-                        else if (typ == 43 && wonOp < 0) wonOp = tick;
+                        else if (typ == 43 && wonOp < 0) wonOp = op;
                     }
                     pos = at + len;
                 }
@@ -400,15 +400,15 @@ namespace Dow4Observer
             // Latin1 maps each byte to one char of the same value, so regex indexes are byte
             // offsets and GetBytes recovers the captured bytes.
             string s = Latin1.GetString(raw);
-            var tickOf = new Dictionary<int, (string faction, int team)>();
+            var commanderOf = new Dictionary<int, (string faction, int team)>();
             foreach (Match m in Commander.Matches(s))
             {
                 byte[] c = Latin1.GetBytes(m.Groups[1].Value);
-                int tick = BitConverter.ToInt32(c, 0);
+                int slot = BitConverter.ToInt32(c, 0);
                 int team = BitConverter.ToInt32(c, 4);
                 // The first int keys the entry and the second is the team; later records with the
                 // same key are ignored. Names look up this key by their slot.
-                if (!tickOf.ContainsKey(tick)) tickOf[tick] = (m.Groups[2].Value, team);
+                if (!commanderOf.ContainsKey(slot)) commanderOf[slot] = (m.Groups[2].Value, team);
             }
             var result = new List<ReplayPlayer>();
             var seen = new HashSet<int>();
@@ -430,7 +430,7 @@ namespace Dow4Observer
                 (string faction, int team) f;
                 // A slot with no commander record gets the default tuple: faction null, made ""
                 // below, and team 0.
-                tickOf.TryGetValue(slot, out f);
+                commanderOf.TryGetValue(slot, out f);
                 // Control characters are stripped and the name is capped at 40 chars; an empty
                 // result becomes "Player <slot>".
                 name = Regex.Replace(name, @"[\x00-\x1f\x7f]", "").Trim();

@@ -255,7 +255,7 @@ internal static class Research
             var team = Hud.Team[Mathf.Abs((int)op.AssignedSlot.TeamId) % Hud.Team.Length];
             // The player name is tinted with the team colour blended 45% towards white.
             Hud.Text(new Rect(hx, cy, colW - (hx - cx), row),
-                $"<color=#{ColorUtil(Color.Lerp(team, Color.white, .45f))}>{header}</color>", Hud.label);
+                $"<color=#{Hex(Color.Lerp(team, Color.white, .45f))}>{header}</color>", Hud.label);
             Hud.Fill(new Rect(cx, cy + row + 2f * k, colW, 1f), new Color(1, 1, 1, .12f));
             cy += row * 1.3f;
             // Running research is listed above the finished page, with its percentage rounded to a
@@ -299,6 +299,6 @@ internal static class Research
     /// Writes each clamped channel as two hex digits, truncating: (1, 0.5, 0) gives ff7f00. Alpha
     /// is left out.
     /// </summary>
-    private static string ColorUtil(Color c) => $"{(int)(Mathf.Clamp01(c.r) * 255):x2}"
+    private static string Hex(Color c) => $"{(int)(Mathf.Clamp01(c.r) * 255):x2}"
         + $"{(int)(Mathf.Clamp01(c.g) * 255):x2}{(int)(Mathf.Clamp01(c.b) * 255):x2}";
 }
