@@ -402,7 +402,7 @@ namespace Dow4Observer
             Skin.Stretch(head, "SM_HUD_BOX_BACKGROUND_THIN", new Color(1, 1, 1, 0.9f));
             // The ORK header frame gets the explicit border vector (150, 0, 150, 0); every other
             // prefix passes none and takes Skin.Nine's default.
-            Vector4? border = prefix == "ORK" ? new Vector4(150, 0, 150, 0) : (Vector4?)null;
+            Vector4? border = prefix == "ORK" ? new Vector4(150, 0, 150, 0) : null;
             Skin.Nine(head, (prefix ?? "SM") + "_HUD_TOOLTIP_INNER_FRAME_HEADER", 0.32f * k, Color.white, border);
             string frame = prefix != null ? prefix + "_HUD_TOOLTIP_FRAME" : "MAINMENU_TOOLTIP_GENERIC_FRAME";
             // Only a missing outer frame counts as failure. The overlay, the header background and

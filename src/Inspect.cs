@@ -525,7 +525,7 @@ internal static class Inspect
                 var ic = cols[id].Item1 == null ? null : Skin.Icon(cols[id].Item1);
                 float cx = cell.x + 6 * k;
                 // The invulnerability save's icon is tinted gold.
-                if (ic != null) { Skin.Pic(new Rect(cx, cell.y + 6 * k, 22 * k, 22 * k), ic, cols[id].Item3 == "Invuln save" ? Hud.Gold : (Color?)null); cx += 26 * k; }
+                if (ic != null) { Skin.Pic(new Rect(cx, cell.y + 6 * k, 22 * k, 22 * k), ic, cols[id].Item3 == "Invuln save" ? Hud.Gold : null); cx += 26 * k; }
                 Hud.Text(new Rect(cx, cell.y + 3 * k, cell.xMax - cx, 26 * k), cols[id].Item2, Hud.num);
                 Hud.Text(new Rect(cell.x + 6 * k, cell.y + 28 * k, cell.width - 8 * k, 18 * k), cols[id].Item3, Hud.small);
             }
@@ -600,7 +600,7 @@ internal static class Inspect
             var uic = new Rect(ux, uy + 2 * k, 28 * k, 28 * k);
             Hud.Slot(uic, k);
             var uicn = Skin.Icon(upg[id]);
-            if (uicn != null) Skin.Pic(new Rect(uic.x + 2 * k, uic.y + 2 * k, uic.width - 4 * k, uic.height - 4 * k), uicn, building ? new Color(1, 1, 1, 0.45f) : (Color?)null);
+            if (uicn != null) Skin.Pic(new Rect(uic.x + 2 * k, uic.y + 2 * k, uic.width - 4 * k, uic.height - 4 * k), uicn, building ? new Color(1, 1, 1, 0.45f) : null);
             Hud.Text(new Rect(uic.xMax + 8 * k, uy, cw2 - 40 * k, box), building ? $"<color=#ffffff80>{UpgradeName(upg[id])}  ...</color>" : UpgradeName(upg[id]), Hud.small);
         }
     }
